@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 
 // Plays the product that uses the licensing module.
 static class Program
@@ -28,6 +27,6 @@ static class Program
         }
 
         Console.WriteLine($"Diagnostics: {manager.GetDiagnostics()}");
-        Application.Run(new AboutForm(executable, manager.GetLicenseInfo()));
+        new AboutForm(executable, manager.GetLicenseInfo()).ShowDialog();
     }
 }
