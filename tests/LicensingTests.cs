@@ -112,14 +112,14 @@ public sealed class LicensingTests : IDisposable
         administrative.SaveInstallCode("KEY");
         Assert.Equal("KEY", administrative.InstallCodeActive());
         Assert.Equal("", _store.InstallCodeActive());
-        Assert.False(_store.__n5200627d195bcafd65c7e369());
+        Assert.False(_store.HideLicenseKey());
         Registry.CurrentUser.CreateSubKey(_key + @"\Options").SetValue("UIHideLK", 1);
-        Assert.True(_store.__n5200627d195bcafd65c7e369());
+        Assert.True(_store.HideLicenseKey());
 
         ILicenseStore unrooted = new RegistryLicenseStore("", null);
         unrooted.SaveInstallCode("KEY");
         Assert.Equal("", unrooted.InstallCode());
-        Assert.False(unrooted.__n5200627d195bcafd65c7e369());
+        Assert.False(unrooted.HideLicenseKey());
         ILicenseStore none = new NullLicenseStore();
         none.SaveInstallCode("KEY");
         Assert.Null(none.InstallCodeActive());

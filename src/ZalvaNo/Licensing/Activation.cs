@@ -44,7 +44,7 @@ sealed class RegistryLicenseStore : ILicenseStore
         }
     }
 
-    public bool __n5200627d195bcafd65c7e369()
+    public bool HideLicenseKey()
     {
         return RegistryLicenseSettings("\\Options", "UIHideLK", 0) != 0;
     }
@@ -78,7 +78,7 @@ sealed class NullLicenseStore : ILicenseStore
     {
     }
 
-    public bool __n5200627d195bcafd65c7e369() => false;
+    public bool HideLicenseKey() => false;
 }
 
 sealed class AboutForm : BaseForm
@@ -501,7 +501,7 @@ sealed class LicenseManager
         {
             if (IsLicensed())
             {
-                if (_activationSettings.Store.__n5200627d195bcafd65c7e369())
+                if (_activationSettings.Store.HideLicenseKey())
                 {
                     return
                       "This is a licensed version.\r\n" +

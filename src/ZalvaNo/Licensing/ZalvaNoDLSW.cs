@@ -11,7 +11,7 @@ namespace ZalvaNoDLSW
         void SaveInstallCode(string installCode);
 
         // UIHideLK: the administrators keep the license key out of sight.
-        bool __n5200627d195bcafd65c7e369();
+        bool HideLicenseKey();
     }
 
     class BaseForm : Form
