@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Drawing;
@@ -28,7 +27,6 @@ sealed class RegistryLicenseStore : ILicenseStore
 
     public string InstallCode() => RegistryLicenseSettings<string>(null, RegistryLicenseSettingSuffix("InstallCode"), "");
 
-    [SpecialName]
     public string InstallCodeActive() => RegistryLicenseSettings<string>(null, RegistryLicenseSettingSuffix("InstallCodeActive"), "");
 
     public void SaveInstallCode(string installCode)
@@ -71,7 +69,6 @@ sealed class NullLicenseStore : ILicenseStore
 {
     public string InstallCode() => null;
 
-    [SpecialName]
     public string InstallCodeActive() => null;
 
     public void SaveInstallCode(string sData)
