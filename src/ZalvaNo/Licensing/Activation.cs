@@ -80,7 +80,7 @@ sealed class NullLicenseStore : ILicenseStore
 
 sealed class AboutForm : BaseForm
 {
-    private IContainer components = (IContainer) null;
+    private IContainer components = null;
     private TableLayoutPanel tableLayoutPanel;
     private PictureBox logoPictureBox;
     private Label labelCopyright;
@@ -111,7 +111,7 @@ sealed class AboutForm : BaseForm
         Icon icon = new Icon(Icon.ExtractAssociatedIcon(executable), 64, 64);
         try
         {
-            logoPictureBox.Image = (Image) icon.ToBitmap();
+            logoPictureBox.Image = icon.ToBitmap();
         }
         finally
         {
@@ -176,14 +176,14 @@ sealed class AboutForm : BaseForm
         this.tableLayoutPanel.ColumnCount = 2;
         this.tableLayoutPanel.ColumnStyles.Add(new ColumnStyle());
         this.tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-        this.tableLayoutPanel.Controls.Add((Control) this.labelProductName, 1, 0);
-        this.tableLayoutPanel.Controls.Add((Control) this.logoPictureBox, 0, 0);
-        this.tableLayoutPanel.Controls.Add((Control) this.labelCopyright, 1, 1);
-        this.tableLayoutPanel.Controls.Add((Control) this.labelCompanyName, 1, 3);
-        this.tableLayoutPanel.Controls.Add((Control) this.textBoxDescription, 1, 4);
-        this.tableLayoutPanel.Controls.Add((Control) this.panel2, 1, 2);
-        this.tableLayoutPanel.Controls.Add((Control) this.okButton, 1, 6);
-        this.tableLayoutPanel.Controls.Add((Control) this.labelWarning, 1, 5);
+        this.tableLayoutPanel.Controls.Add(this.labelProductName, 1, 0);
+        this.tableLayoutPanel.Controls.Add(this.logoPictureBox, 0, 0);
+        this.tableLayoutPanel.Controls.Add(this.labelCopyright, 1, 1);
+        this.tableLayoutPanel.Controls.Add(this.labelCompanyName, 1, 3);
+        this.tableLayoutPanel.Controls.Add(this.textBoxDescription, 1, 4);
+        this.tableLayoutPanel.Controls.Add(this.panel2, 1, 2);
+        this.tableLayoutPanel.Controls.Add(this.okButton, 1, 6);
+        this.tableLayoutPanel.Controls.Add(this.labelWarning, 1, 5);
         this.tableLayoutPanel.Dock = DockStyle.Fill;
         this.tableLayoutPanel.Location = new Point(10, 10);
         this.tableLayoutPanel.Name = "tableLayoutPanel";
@@ -206,12 +206,12 @@ sealed class AboutForm : BaseForm
         this.labelProductName.Size = new Size(291, 15);
         this.labelProductName.TabIndex = 29;
         this.labelProductName.Text = "ZalvaNo <Product> (4.3.2.1)";
-        this.logoPictureBox.ErrorImage = (Image) null;
-        this.logoPictureBox.InitialImage = (Image) null;
+        this.logoPictureBox.ErrorImage = null;
+        this.logoPictureBox.InitialImage = null;
         this.logoPictureBox.Location = new Point(3, 3);
         this.logoPictureBox.Margin = new Padding(3, 3, 10, 3);
         this.logoPictureBox.Name = "logoPictureBox";
-        this.tableLayoutPanel.SetRowSpan((Control) this.logoPictureBox, 6);
+        this.tableLayoutPanel.SetRowSpan(this.logoPictureBox, 6);
         this.logoPictureBox.Size = new Size(32, 32);
         this.logoPictureBox.TabIndex = 12;
         this.logoPictureBox.TabStop = false;
@@ -243,8 +243,8 @@ sealed class AboutForm : BaseForm
         this.textBoxDescription.TabIndex = 23;
         this.textBoxDescription.TabStop = false;
         this.textBoxDescription.Text = "Description";
-        this.panel2.Controls.Add((Control) this.linkSupportEmail);
-        this.panel2.Controls.Add((Control) this.linkWebsite);
+        this.panel2.Controls.Add(this.linkSupportEmail);
+        this.panel2.Controls.Add(this.linkWebsite);
         this.panel2.Dock = DockStyle.Fill;
         this.panel2.Location = new Point(45, 35);
         this.panel2.Margin = new Padding(0, 0, 3, 0);
@@ -259,11 +259,11 @@ sealed class AboutForm : BaseForm
         this.linkSupportEmail.TabIndex = 1;
         this.linkSupportEmail.TabStop = true;
         this.linkSupportEmail.Text = "support@vendor.example";
-        this.linkSupportEmail.LinkClicked += (LinkLabelLinkClickedEventHandler) ((param0, param1) =>
+        this.linkSupportEmail.LinkClicked += (sender, e) =>
         {
             this._linkTarget = "mailto:support@vendor.example";
             this.Close();
-        });
+        };
         this.linkWebsite.AutoSize = true;
         this.linkWebsite.LinkBehavior = LinkBehavior.HoverUnderline;
         this.linkWebsite.Location = new Point(0, 0);
@@ -288,12 +288,12 @@ sealed class AboutForm : BaseForm
         this.labelWarning.Size = new Size(290, 75);
         this.labelWarning.TabIndex = 27;
         this.labelWarning.Text = resources.GetString("labelWarning.Text");
-        this.AcceptButton = (IButtonControl) this.okButton;
+        this.AcceptButton = this.okButton;
         this.AutoScaleDimensions = new SizeF(7f, 15f);
         this.AutoScaleMode = AutoScaleMode.Font;
-        this.CancelButton = (IButtonControl) this.okButton;
+        this.CancelButton = this.okButton;
         this.ClientSize = new Size(359, 331);
-        this.Controls.Add((Control) this.tableLayoutPanel);
+        this.Controls.Add(this.tableLayoutPanel);
         this.FormBorderStyle = FormBorderStyle.FixedDialog;
         this.MaximizeBox = false;
         this.MinimizeBox = false;
