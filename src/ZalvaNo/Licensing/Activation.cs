@@ -505,10 +505,9 @@ sealed class LicenseManager
                       "\r\n" +
                       "License information is maintained by your system administrators.";
                 }
-                string str = _activationSettings.Store.InstallCodeActive();
                 return string.Format(
                   "This is a licensed version.\r\nLicense Key:\r\n{0}\r\nInstallationCode:\r\n{1}",
-                  str,
+                  _activationSettings.Store.InstallCodeActive(),
                   this._license.InstallationSerial);
             }
             return "Unlicensed version for evaluation use only.";
@@ -688,7 +687,7 @@ sealed class LicenseManager
 
         if (!license.Licensed) {
             return string.Format(
-                (IFormatProvider) CultureInfo.InvariantCulture, 
+                CultureInfo.InvariantCulture, 
                 "Unexpected error occurred trying to validate your license key. We apologize for the inconvenience. Please contact support@vendor.example. Error {0}. {1}",
                 (int)result, 
                 license.GetResultDescription(result));
